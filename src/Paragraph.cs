@@ -1,0 +1,15 @@
+using NPOI.XWPF.UserModel;
+
+namespace SummaryDocScript
+{
+  /// <summary>
+  /// Records a filled template paragraph, its position in the document body, and how many body
+  /// elements after it are removed.
+  /// </summary>
+  class Paragraph
+  {
+    public int Id { get; set; }
+    public XWPFParagraph Body { get; set; }
+    public int DeletedRowsBottom { get; set; }
+  }
+}
