@@ -3,7 +3,7 @@ using NPOI.XWPF.UserModel;
 namespace SummaryDocScript
 {
   /// <summary>
-  /// Records a filled template paragraph, its position in the document body, and how many body
+  /// Records a filled template paragraph, its index among the paragraphs, and how many body
   /// elements after it are removed.
   /// </summary>
   class Paragraph

@@ -37,9 +37,8 @@ namespace SummaryDocScript
       {
         var xwpfDocument = new XWPFDocument();
         var tableColumns = 2;
-        // Creates two more rows than students, so one empty row stays at the end after the header
-        // and student rows.
-        var tableTemplate = xwpfDocument.CreateTable(students.Count + tableColumns, tableColumns);
+        // One header row, then one row per student.
+        var tableTemplate = xwpfDocument.CreateTable(students.Count + 1, tableColumns);
         tableTemplate.SetColumnWidth(0, 4000);
         tableTemplate.SetColumnWidth(1, 4000);
 
@@ -128,20 +127,14 @@ namespace SummaryDocScript
           document.SetParagraph(paragraph.Body, paragraph.Id);
         }
 
-        int iterationCount = 0;
-        // Entries are in document order; each removal shifts later elements up, so the running
-        // negative offset moves the next index back by the count already removed.
         foreach (var row in paragraphes.Where(x => x.DeletedRowsBottom > 0))
         {
           for (int i = 0; i < row.DeletedRowsBottom; i++)
           {
-            // Removing at the same index repeatedly deletes consecutive elements following the
-            // paragraph. This assumes paragraph indices match body element indices, which holds
-            // only while no tables come before them.
-            document.RemoveBodyElement(row.Id + 1 + iterationCount);
+            // Removing at the same body position repeatedly deletes consecutive elements following
+            // the paragraph.
+            document.RemoveBodyElement(document.GetPosOfParagraph(row.Body) + 1);
           }
-
-          iterationCount -= row.DeletedRowsBottom;
         }
 
         using (FileStream fs = new FileStream(student.FileName, FileMode.Create, FileAccess.Write))
