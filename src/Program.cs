@@ -148,7 +148,7 @@ namespace SummaryDocScript
     private static List<Student> GetStudents(string summaryProtocol, string fileExt, string protocolsPath)
     {
       var students = new List<Student>();
-      using (FileStream fs = new FileStream(summaryProtocol, FileMode.Open, FileAccess.ReadWrite))
+      using (FileStream fs = new FileStream(summaryProtocol, FileMode.Open, FileAccess.Read))
       {
         var tableRows = new XWPFDocument(fs).Tables[0].Rows;
         for (int i = 1; i < tableRows.Count; i++)

@@ -21,21 +21,33 @@ namespace SummaryDocScript.Tests
 
     // Starts the built program, with its own config, in a new folder that holds the summary
     // protocol, the given template and an empty protocols folder, as a user starts it in example/.
-    private static string Run(XWPFDocument template)
+    private static string Run(XWPFDocument template, bool readOnlySummary = false)
     {
       var folder = Directory.CreateTempSubdirectory().FullName;
       File.Copy(Path.Combine(ExampleFolder, "SummaryProtocol.docx"), Path.Combine(folder, "SummaryProtocol.docx"));
+      if (readOnlySummary)
+      {
+        File.SetAttributes(Path.Combine(folder, "SummaryProtocol.docx"), FileAttributes.ReadOnly);
+      }
       using (var fs = File.Create(Path.Combine(folder, "IndividualProtocol.docx")))
       {
         template.Write(fs);
       }
 
       Directory.CreateDirectory(Path.Combine(folder, "protocols"));
-      var start = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "SummaryDocScript.dll"))
+      // Root may write a read-only file, so as root the program starts without that right.
+      var start = new ProcessStartInfo(Environment.IsPrivilegedProcess ? "setpriv" : "dotnet")
       {
         WorkingDirectory = folder,
         RedirectStandardError = true,
       };
+      if (Environment.IsPrivilegedProcess)
+      {
+        start.ArgumentList.Add("--bounding-set=-dac_override");
+        start.ArgumentList.Add("dotnet");
+      }
+
+      start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "SummaryDocScript.dll"));
       using (var process = Process.Start(start))
       {
         var error = process.StandardError.ReadToEnd();
@@ -59,7 +71,8 @@ namespace SummaryDocScript.Tests
     [Fact]
     public void ThemesDocumentHasHeaderAndOneRowPerStudent()
     {
-      var folder = Run(Open(Path.Combine(ExampleFolder, "IndividualProtocol.docx")));
+      // The summary protocol is only read, so a read-only one will do.
+      var folder = Run(Open(Path.Combine(ExampleFolder, "IndividualProtocol.docx")), readOnlySummary: true);
 
       var themes = Rows(Open(Path.Combine(folder, "Themes.docx")).Tables.Single());
       Assert.Equal(new[] { "ФИО", "Тема" }, themes[0]);
