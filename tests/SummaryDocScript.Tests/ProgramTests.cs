@@ -29,6 +29,7 @@ namespace SummaryDocScript.Tests
       {
         File.SetAttributes(Path.Combine(folder, "SummaryProtocol.docx"), FileAttributes.ReadOnly);
       }
+
       using (var fs = File.Create(Path.Combine(folder, "IndividualProtocol.docx")))
       {
         template.Write(fs);
