@@ -63,8 +63,7 @@ namespace SummaryDocScript
       // Keeps the text before the first underscore, inserts the value, then drops that run of
       // underscores; "Mark: ___ end" with "5" gives "Mark: 5 end". Throws if the text has no
       // underscore.
-      string result = $"{text.Substring(0, positionSplit)}{insertValue}{text.Substring(positionSplit).TrimStart('_')}";
-      return result;
+      return $"{text.Substring(0, positionSplit)}{insertValue}{text.Substring(positionSplit).TrimStart('_')}";
     }
 
     private static List<Paragraph> GetChangedParagraphes(IEnumerator<XWPFParagraph> enumerator, Student student)
