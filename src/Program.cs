@@ -126,13 +126,13 @@ namespace SummaryDocScript
           document.SetParagraph(paragraph.Body, paragraph.Id);
         }
 
-        foreach (var row in paragraphes.Where(x => x.DeletedRowsBottom > 0))
+        foreach (var paragraph in paragraphes.Where(x => x.DeletedRowsBottom > 0))
         {
-          for (int i = 0; i < row.DeletedRowsBottom; i++)
+          for (int i = 0; i < paragraph.DeletedRowsBottom; i++)
           {
             // Removing at the same body position repeatedly deletes consecutive elements following
             // the paragraph.
-            document.RemoveBodyElement(document.GetPosOfParagraph(row.Body) + 1);
+            document.RemoveBodyElement(document.GetPosOfParagraph(paragraph.Body) + 1);
           }
         }
 
